@@ -47,17 +47,12 @@ public class RuleTests
     public void TagText_IsWellFormed_AcceptsOnlyBalancedHexColourTagsInPrintableAscii()
     {
         Assert.True(TagText.IsWellFormed("x <color=#ff8000FF>K2</color>"));
-        Assert.False(TagText.IsWellFormed(""));
-        Assert.False(TagText.IsWellFormed("<color=red>K2</color>"));
-        Assert.False(TagText.IsWellFormed("<color=#FF8000GG>K2</color>"));
-        Assert.False(TagText.IsWellFormed("<color=#FF8000FF00>K2</color>"));
-        Assert.False(TagText.IsWellFormed("<b>K2</b>"));
-        Assert.False(TagText.IsWellFormed("<>K2"));
-        Assert.False(TagText.IsWellFormed("K2</color><color=#FF8000FF>"));
-        Assert.False(TagText.IsWellFormed("<color=#FF8000FF>K2"));
-        Assert.False(TagText.IsWellFormed("<color=#FF8000FF K2"));
-        Assert.False(TagText.IsWellFormed("<color=#FF8000FF>K2</color>\n"));
-        Assert.False(TagText.IsWellFormed("<color=#FF8000FF>K²</color>"));
+        foreach (string text in new[] { "", "<color=red>K2</color>", "<color=#FF8000GG>K2</color>", "<color=#FF8000FF00>K2</color>",
+            "<b>K2</b>", "<>K2", "K2</color><color=#FF8000FF>", "<color=#FF8000FF>K2",
+            "<color=#FF8000FF K2", "<color=#FF8000FF>K2</color>\n", "<color=#FF8000FF>K²</color>" })
+        {
+            Assert.False(TagText.IsWellFormed(text), text);
+        }
     }
 
     [Fact]
