@@ -23,8 +23,8 @@ internal static class EmpBridge
     /// </summary>
     private const float ProbeIntervalSeconds = 0.25f;
     /// <summary>
-    /// Number of failure messages reported before they go quiet; only a recovery sets the count
-    /// back to zero.
+    /// Number of failure messages reported before they go quiet; only a recovery, or a probe that
+    /// finds no handler instance, sets the count back to zero.
     /// </summary>
     private const int MaxReportedFailures = 3;
 
@@ -100,10 +100,12 @@ internal static class EmpBridge
         // failure, so it adds no backoff.
         if (!TryReadInstance(_instanceProperty!, out var instance))
         {
-            // Handler may be null - that is normal, just report not-emped.
+            // Handler may be null - that is normal, just report not-emped. Clearing the failures
+            // clears the report counter too, as a recovery does.
             _instance = null;
             IsEmped = false;
             _failures = 0;
+            _reportedFailures = 0;
             return;
         }
 
@@ -145,7 +147,7 @@ internal static class EmpBridge
     {
         if (failure)
         {
-            // After three failure messages further ones are dropped until a recovery.
+            // After three failure messages further ones are dropped until the count is cleared.
             if (_reportedFailures >= MaxReportedFailures) return;
             _reportedFailures++;
         }
