@@ -121,7 +121,7 @@ namespace SelroTra.HelldiversTag
                 "总开关：把队友头顶的昵称换成绝地潜兵风格呼号（字母取昵称首个英文字母、数字取大厅槽位），并在呼号后画方框。关闭后完全是原版表现。");
             ShowPlate = Config.Bind("General", "ShowPlate", true,
                 "呼号后的方框。默认 true。方框是真实几何（左侧加粗竖边 + 上/右/下细边 + 半透明底），颜色取大厅里该玩家的颜色，画在呼号文字之后。关闭后只剩呼号本身。");
-            PlateOpacity = Config.Bind("General", "PlateOpacity", 0.55f,
+            PlateOpacity = Config.Bind("General", "PlateOpacity", TagPalette.DefaultFillAlpha,
                 "方框半透明底的不透明度，范围 0–1，默认 0.55。四条边不受影响，始终为不透明的大厅玩家色。");
             HideExtraInfoInEmp = Config.Bind("EMP", "HideExtraInfoInEmp", true,
                 "EOSExt_EMP 脉冲期间隐藏昵称之外的所有头顶信息（血量、武器，以及原生的机器人前缀）。默认 true。");
@@ -345,7 +345,7 @@ namespace SelroTra.HelldiversTag
             for (int i = 0; i < Markers.Count; i++)
             {
                 Marker marker = Markers[i];
-                if (marker.CallSign == null || marker.CallSign.Length != 2 ||
+                if (marker.CallSign == null || marker.CallSign.Length != CallSign.Length ||
                     !SameObject(marker.Placer, placer))
                     continue;
 
@@ -460,16 +460,16 @@ namespace SelroTra.HelldiversTag
                 if (!PlateLayout.TryCompose(in run, out parts))
                 {
                     ReportOnce("geometry-rejected");
-                    // The padding, clearance, edge and rule figures in this message are literals
-                    // printed for reading the log; PlateLayout.TryCompose alone decides rejection.
+                    // The padding, clearance, edge and rule figures in this message are printed for
+                    // reading the log; PlateLayout.TryCompose alone decides rejection.
                     Diag("layout:" + marker.CallSign, "rejected; glyphH=" + run.Bounds.Height.ToString("0.####") +
                         ";glyphW=" + run.Bounds.Width.ToString("0.####") +
                         ";line=" + run.LineNumber + ";roomAbove=" +
                         Room(run.RoomAbove) + ";roomBelow=" + Room(run.RoomBelow) +
-                        ";needPadY=" + (run.Bounds.Height * 0.13f).ToString("0.####") +
-                        ";needClearance=" + 0.05f.ToString("0.###") + "h" +
-                        ";edge=" + 0.07f.ToString("0.###") + "h" +
-                        ";rule=" + 0.3f.ToString("0.###") + "h");
+                        ";needPadY=" + (run.Bounds.Height * PlateLayout.PadVerticalRatio).ToString("0.####") +
+                        ";needClearance=" + PlateLayout.EdgeClearanceRatio.ToString("0.###") + "h" +
+                        ";edge=" + PlateLayout.EdgeRatio.ToString("0.###") + "h" +
+                        ";rule=" + PlateLayout.LeftRuleRatio.ToString("0.###") + "h");
                     marker.HasParts = false;
                     marker.MeasuredKey = null;
                     marker.Plate.Hide();
@@ -674,16 +674,11 @@ namespace SelroTra.HelldiversTag
         private static void ApplyPrefixWindow(Marker marker, bool emp, bool hideExtraInEmp, in GlyphRun run)
         {
             bool wasHeld = marker.Borrow.WindowHeld;
-            try { marker.Borrow.TickWindow(marker.BorrowSink, emp, hideExtraInEmp, run.Start, MaxPrefixCharacters); }
+            try { marker.Borrow.TickWindow(marker.BorrowSink, emp, hideExtraInEmp, run.Start, CallSign.Length); }
             catch (Exception ex) { Warn("prefix-window", ex); return; }
             if (!wasHeld && marker.Borrow.WindowHeld)
                 LogTag("emp: hiding " + run.Start + " prefix character(s) in front of the call sign");
         }
-
-        /// <summary>
-        /// The ledger receives this as the most characters in front of the call sign it may hide.
-        /// </summary>
-        private const int MaxPrefixCharacters = 2;
 
         /// <summary>
         /// Runs each tick before the window is applied, so the ledger can give the window back once
@@ -1201,14 +1196,14 @@ namespace SelroTra.HelldiversTag
                     {
                         // Fallback colour used when there is no override and the lobby colour is
                         // missing or not accepted.
-                        r = 0.902f;
-                        g = 0.91f;
-                        b = 0.878f;
+                        r = TagPalette.FallbackR;
+                        g = TagPalette.FallbackG;
+                        b = TagPalette.FallbackB;
                         a = 1f;
                     }
 
                     Rgba edges = TagPalette.Edges(r, g, b, a);
-                    Rgba fill = TagPalette.Fill(r, g, b, a, PlateOpacity == null ? 0.55f : PlateOpacity.Value);
+                    Rgba fill = TagPalette.Fill(r, g, b, a, PlateOpacity == null ? TagPalette.DefaultFillAlpha : PlateOpacity.Value);
                     // The edge colour is embedded as hex in the composed text; a result that fails
                     // IsWellFormed leaves the name untouched.
                     string composed = TagText.Compose(callSign, edges.ToHex());
