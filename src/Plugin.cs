@@ -23,7 +23,7 @@ using UnityEngine.UI;
 
 namespace SelroTra.HelldiversTag
 {
-    [BepInPlugin("SelroTra.HelldiversTag", "HelldiversTag", "1.0.3")]
+    [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
     public sealed class Plugin : BasePlugin
     {
         /// <summary>
@@ -132,7 +132,7 @@ namespace SelroTra.HelldiversTag
 
             EmpBridge.Diagnostics = message => Log.LogInfo("[EMP] " + message);
 
-            _harmony = new Harmony("SelroTra.HelldiversTag");
+            _harmony = new Harmony(PluginInfo.Guid);
             _harmonyInstance = _harmony;
             // Applies every Harmony patch class in this assembly, which includes UpdateNamePatch.
             _harmony.PatchAll(typeof(Plugin).Assembly);
