@@ -92,7 +92,7 @@ internal static class EmpBridge
             if (!_reportedBind)
             {
                 _reportedBind = true;
-                Report($"emp bridge bound: EMPPlayerHudHandler.Instance/IsEMPed resolved");
+                Report("emp bridge bound: EMPPlayerHudHandler.Instance/IsEMPed resolved");
             }
         }
 
@@ -305,7 +305,7 @@ internal static class EmpGuard
                 prefix: new HarmonyMethod(enter),
                 finalizer: new HarmonyMethod(exit));
             Installed = true;
-            report($"scope guard installed on EMPPlayerHudHandler.ForPlayerNavMarker(bool)");
+            report("scope guard installed on EMPPlayerHudHandler.ForPlayerNavMarker(bool)");
             return true;
         }
         catch (Exception e)
@@ -340,7 +340,7 @@ internal static class EmpGuard
         {
             // Example: inside the scope, a call with false for a registered teammate is skipped
             // and counted, while any call with true passes through.
-            if (!InScope || __0 == true) return true;
+            if (!InScope || __0) return true;
             try
             {
                 if (__instance == null) return true;

@@ -826,18 +826,14 @@ internal struct BorrowLedger
         // own applied values as the originals.
         bool takeFirst = !FirstHeld;
         bool takeMax = !MaxHeld;
-        int savedFirst = WindowSavedFirst;
-        int savedMax = WindowSavedMax;
         if (takeFirst)
         {
-            savedFirst = sink.FirstVisibleCharacter;
+            WindowSavedFirst = sink.FirstVisibleCharacter;
         }
         if (takeMax)
         {
-            savedMax = sink.MaxVisibleCharacters;
+            WindowSavedMax = sink.MaxVisibleCharacters;
         }
-        WindowSavedFirst = savedFirst;
-        WindowSavedMax = savedMax;
         // For example, a 5-character prefix and a 2-character call sign apply first 5 and max 7.
         WindowAppliedFirst = prefixCharacters;
         WindowAppliedMax = prefixCharacters + callSignLength;
