@@ -278,37 +278,37 @@ namespace SelroTra.HelldiversTag
         {
             try
             {
-            // Unconditional heartbeat, logged once: the tick ran, how many markers are tracked and
-            // the frame.
-            Diag("tick", $"driver alive; markers={Markers.Count}; emp={emp}; frame={Time.frameCount}");
+                // Unconditional heartbeat, logged once: the tick ran, how many markers are tracked
+                // and the frame.
+                Diag("tick", $"driver alive; markers={Markers.Count}; emp={emp}; frame={Time.frameCount}");
 
-            // The pulse state is pushed to all markers only on a change; UpdateMarker still
-            // re-applies it per marker each frame.
-            if (emp != _empApplied)
-            {
-                _empApplied = emp;
-                ApplyEmpToAll(emp);
-            }
-
-            // Iterates backwards so RemoveAt(i) does not skip the next marker.
-            for (int i = Markers.Count - 1; i >= 0; i--)
-            {
-                Marker marker = Markers[i];
-                bool placerAlive;
-                // Reading WasCollected can itself throw; that counts as a dead placer.
-                try { placerAlive = marker.Placer != null && !marker.Placer.WasCollected; }
-                catch { placerAlive = false; }
-
-                if (!placerAlive)
+                // The pulse state is pushed to all markers only on a change; UpdateMarker still
+                // re-applies it per marker each frame.
+                if (emp != _empApplied)
                 {
-                    // The object is gone; abandon, never dereference a collected wrapper.
-                    marker.Plate.Detach();
-                    Markers.RemoveAt(i);
-                    continue;
+                    _empApplied = emp;
+                    ApplyEmpToAll(emp);
                 }
 
-                UpdateMarker(marker, now, emp);
-            }
+                // Iterates backwards so RemoveAt(i) does not skip the next marker.
+                for (int i = Markers.Count - 1; i >= 0; i--)
+                {
+                    Marker marker = Markers[i];
+                    bool placerAlive;
+                    // Reading WasCollected can itself throw; that counts as a dead placer.
+                    try { placerAlive = marker.Placer != null && !marker.Placer.WasCollected; }
+                    catch { placerAlive = false; }
+
+                    if (!placerAlive)
+                    {
+                        // The object is gone; abandon, never dereference a collected wrapper.
+                        marker.Plate.Detach();
+                        Markers.RemoveAt(i);
+                        continue;
+                    }
+
+                    UpdateMarker(marker, now, emp);
+                }
             }
             catch (Exception ex)
             {
