@@ -519,7 +519,7 @@ namespace SelroTra.HelldiversTag
                 run.Start + "|" + run.LineNumber;
         }
 
-        // The rendered first line must end with the computed call sign.
+        // Most laid-out characters copied out of the mesh; a longer text gets no plate.
         private const int MaxGlyphStream = 4096;
 
         /// <summary>
